@@ -14,9 +14,9 @@ namespace norveTix
             + VERSION + ".\nCopyright 2008 - welriria.com");
 
             // Default source file folder (current)
-            string SourceFolderPath = ".\\";
+            string SourceFolderPath = "." + Path.DirectorySeparatorChar;
             // Default output file folder (current)
-            string DestFolderPath = ".\\";
+            string DestFolderPath = "." + Path.DirectorySeparatorChar;
             string fNamePattern = null;
             bool skipNext = false;
             bool recursive = false;
@@ -69,10 +69,10 @@ namespace norveTix
                                 SourceFolderPath = args[i + 1];
                                 // A trailing separator is added because the paths that follow are
                                 // built by string concatenation. For example, "src" becomes
-                                // "src\\".
+                                // "src/" on Linux.
                                 if (!SourceFolderPath.EndsWith("/") && !SourceFolderPath.EndsWith("\\"))
                                 {
-                                    SourceFolderPath = SourceFolderPath + "\\";
+                                    SourceFolderPath = SourceFolderPath + Path.DirectorySeparatorChar;
                                 }
 
                                 if (!Directory.Exists(SourceFolderPath))
@@ -102,7 +102,7 @@ namespace norveTix
                                 DestFolderPath = args[i + 1];
                                 if (!DestFolderPath.EndsWith("/") && !DestFolderPath.EndsWith("\\"))
                                 {
-                                    DestFolderPath = DestFolderPath + "\\";
+                                    DestFolderPath = DestFolderPath + Path.DirectorySeparatorChar;
                                 }
                                 // Marks that a separate output folder was requested. Without
                                 // -destdir, the destination is set to the source folder after
@@ -285,10 +285,9 @@ namespace norveTix
                     {
                         // Restores the attributes captured in vSourceFileInfo before they were
                         // changed. This runs in finally so a failed write still leaves the source
-                        // read-only or hidden. The test relies on saved_attribs being nonzero once
-                        // cleared, which holds in practice because a file left with no attribute
-                        // flags reports Normal.
-                        if ((saved_attribs != 0) && iDestDir.Equals(iSourceDir))
+                        // read-only or hidden. The test repeats the one that cleared them, since
+                        // saved_attribs is 0 for a file that was only read-only.
+                        if ((vSourceFileInfo.Attributes & (FileAttributes.ReadOnly | FileAttributes.Hidden)) != 0 && iDestDir.Equals(iSourceDir))
                         {
                             File.SetAttributes(iSourceDir + vFileName, vSourceFileInfo.Attributes);
                         }
@@ -319,10 +318,10 @@ namespace norveTix
                         dirName = dirName.Substring(iSourceDir.Length);
                     }
 
-                    // The trailing backslash keeps the "dir + name" concatenations valid at the
+                    // The trailing separator keeps the "dir + name" concatenations valid at the
                     // next level. The destination tree mirrors the source tree, and missing
                     // subfolders are created on entry.
-                    ReplaceInFiles(iSourceDir + dirName + "\\", iDestDir + dirName + "\\", iNamePattern,
+                    ReplaceInFiles(iSourceDir + dirName + Path.DirectorySeparatorChar, iDestDir + dirName + Path.DirectorySeparatorChar, iNamePattern,
                     Recursive, ref ProcessedCount);
                 }
             }

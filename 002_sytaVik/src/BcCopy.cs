@@ -25,7 +25,7 @@ namespace sytaVik
             System.Console.WriteLine("Bulk file copy tool version " +  VERSION + ". Copyright 2010 - welriria.com");
             string DestDir = null;
             
-            string SourceDir = ".\\"; //Current directory is default
+            string SourceDir = "." + Path.DirectorySeparatorChar; //Current directory is default
             
             string FilePathPattern = null;
 
@@ -117,7 +117,7 @@ namespace sytaVik
                                 // paths by plain concatenation.
                                 if (!SourceDir.EndsWith("/") && !SourceDir.EndsWith("\\"))
                                 {
-                                    SourceDir += "\\";
+                                    SourceDir += Path.DirectorySeparatorChar;
                                 }
                                 //Validate that the source directory exists
                                 if (Directory.Exists(SourceDir) == false)
@@ -148,7 +148,7 @@ namespace sytaVik
                                 DestDir = (args[i + 1]).ToString();
                                 if (!DestDir.EndsWith("/") && !DestDir.EndsWith("\\"))
                                 {
-                                    DestDir += "\\";
+                                    DestDir += Path.DirectorySeparatorChar;
                                 }
 
                             }
@@ -178,8 +178,8 @@ namespace sytaVik
                     return 1; //returning some error
                 }
                 
-                // SourceDir defaults to ".\\" and -srcdir always sets a non-empty value. An empty
-                // argument "" would become "\\", so this branch is not reached through the shown
+                // SourceDir defaults to "./" and -srcdir always sets a non-empty value. An empty
+                // argument "" would become "/", so this branch is not reached through the shown
                 // parsing.
                 if (SourceDir == null || SourceDir.Length == 0)
                 {
@@ -241,7 +241,7 @@ namespace sytaVik
                     if (f.StartsWith(iSourceDir))
                     {
                         // This leaves the path relative to the current source folder, e.g.
-                        // "C:\src\" + "a.txt" gives "a.txt". The same name is appended to both
+                        // "src/" + "a.txt" gives "a.txt". The same name is appended to both
                         // source and destination, so the folder layout is mirrored.
                         f = f.Substring(iSourceDir.Length);
                     }
@@ -308,15 +308,15 @@ namespace sytaVik
                     //Skip Source Dir Name
                     if (dir.StartsWith(iSourceDir))
                     {
-                        // DirName is the full subfolder path, e.g. "C:\src\sub". It is trimmed to
-                        // "sub" so the recursion gets "C:\src\sub\" and the destination gets
-                        // "<dest>sub\".
+                        // DirName is the full subfolder path, e.g. "src/sub". It is trimmed to
+                        // "sub" so the recursion gets "src/sub/" and the destination gets
+                        // "<dest>sub/".
                         dir = dir.Substring(iSourceDir.Length);
                     }
                     
                     // This is depth-first. ProcessedCount is passed by ref so every level adds to
                     // one total, and all flags are passed unchanged to each level.
-                    CopyFiles(iSourceDir + dir + @"\", iDestDir + dir + @"\", PathNamePattern, CopyEmptyDirs, Verbose, iCaseMatters, Recursive, DiffOnly, ref ProcessedCount);
+                    CopyFiles(iSourceDir + dir + Path.DirectorySeparatorChar, iDestDir + dir + Path.DirectorySeparatorChar, PathNamePattern, CopyEmptyDirs, Verbose, iCaseMatters, Recursive, DiffOnly, ref ProcessedCount);
                 }//Sub directory for loop
             }//Recursive
             

@@ -19,7 +19,7 @@ namespace brariVik
 		[STAThread]
 		static int Main(string[] args)
 		{
-			string srcDir = @".\";
+			string srcDir = "." + Path.DirectorySeparatorChar;
 			string PathNamePattern = null;
 			bool paramEntered = false;
 			bool iCaseMatters = false;
@@ -91,11 +91,11 @@ namespace brariVik
 							try
 							{
 								srcDir = args[i+1];
-								// A separator is appended so that "C:\x" becomes "C:\x\". Paths
+								// A separator is appended so that "x" becomes "x/". Paths
 								// built by recursion follow the same form.
 								if( !srcDir.EndsWith("/") && !srcDir.EndsWith("\\"))
 								{
-									srcDir = srcDir + "\\";
+									srcDir = srcDir + Path.DirectorySeparatorChar;
 								}
 
 								//Check, if the directory exists or not
@@ -199,7 +199,7 @@ namespace brariVik
 				String [] subDirs = Directory.GetDirectories(iSourceDir);
 				foreach (string subDir in subDirs)
 				{
-					DeleteFiles(subDir + "\\", PathNamePattern, DeleteEmptyDirs, Verbose, iCaseMatters, Recursive, ref ProcessedCount);
+					DeleteFiles(subDir + Path.DirectorySeparatorChar, PathNamePattern, DeleteEmptyDirs, Verbose, iCaseMatters, Recursive, ref ProcessedCount);
 				}
 			}
 

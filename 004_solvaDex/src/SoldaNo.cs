@@ -14,8 +14,8 @@ namespace solvaDex
 
 			Console.WriteLine("Privavia tool version "+VERSION+". Copyright 2008 - toolmaker.example");
 			Console.WriteLine("This tool eliminates text lines from text files based on regular expression patterns.");
-			string sourceDir = ".\\";
-			string destDir = ".\\";
+			string sourceDir = "." + Path.DirectorySeparatorChar;
+			string destDir = "." + Path.DirectorySeparatorChar;
 			string regexStr = null;
 
 			string quote = "";
@@ -98,7 +98,7 @@ namespace solvaDex
 								// A trailing separator is needed because file paths are built by
 								// plain string concatenation further on.
 								if (!sourceDir.EndsWith("/") && !sourceDir.EndsWith("\\"))
-									sourceDir = sourceDir + "\\";
+									sourceDir = sourceDir + Path.DirectorySeparatorChar;
 								if (!Directory.Exists(sourceDir))
 								{
 									Console.WriteLine("Source Directory " + sourceDir + " does not exist. Please provide a valid directory of source files.");
@@ -123,7 +123,7 @@ namespace solvaDex
 								destDir = args[i+1];
 								if (!destDir.EndsWith("/") && !destDir.EndsWith("\\"))
 								{
-									destDir = destDir + "\\";
+									destDir = destDir + Path.DirectorySeparatorChar;
 								}
 								hasDestDir = true;
 								if (!Directory.Exists(destDir))
@@ -314,7 +314,7 @@ namespace solvaDex
 						folderName = folderName.Substring(iSourceDir.Length);
 					}
                     // create name of sub direcotry relative to caller.
-					ReplaceInFiles(iSourceDir+folderName+"\\", iDestDir+folderName+"\\", iNamePattern, iRegexStr, iCaseMatters, Recursive, ref ProcessedCount);
+					ReplaceInFiles(iSourceDir+folderName+Path.DirectorySeparatorChar, iDestDir+folderName+Path.DirectorySeparatorChar, iNamePattern, iRegexStr, iCaseMatters, Recursive, ref ProcessedCount);
 				}			
 			}
 		}

@@ -105,6 +105,8 @@ namespace selnoNia
 		static int FixXml(string fileName, string encoding, string replacement)
 		{
 			int InvalidCount = 0;
+			// Makes the Windows code pages (windows-1252 and others) known to Encoding.GetEncoding.
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 			StreamReader sr;
 			if (encoding != null)
 			{

@@ -15,8 +15,8 @@ namespace dorviBex
 		[STAThread]
 		static int Main(string[] args)
 		{
-			string SourceDir=@".\";
-			string DestDir=@".\";
+			string SourceDir="." + Path.DirectorySeparatorChar;
+			string DestDir="." + Path.DirectorySeparatorChar;
 			bool HasDestDir=false;
 			bool Recursive=false;
 			bool FlagToken=false;
@@ -61,7 +61,7 @@ namespace dorviBex
 							// end in a separator.
 							if(!SourceDir.EndsWith("/") && !SourceDir.EndsWith("\\"))
 							{
-								SourceDir=SourceDir + @"\";
+								SourceDir=SourceDir + Path.DirectorySeparatorChar;
 							}
 
 							if(!Directory.Exists(SourceDir))
@@ -199,8 +199,8 @@ namespace dorviBex
 					}
 
 					// Descends with the same recursion flag, so the whole tree below the source is
-					// processed.
-					RenameFiles(iSourceDir+SubDir+"\\", iDestDir+SubDir+"\\", 
+					// processed, under the folder's name after any rename.
+					RenameFiles(iSourceDir+ToDir+Path.DirectorySeparatorChar, iDestDir+ToDir+Path.DirectorySeparatorChar, 
 						Recursive, ToLower, ref ProcessedCount);
 				}
 			}
@@ -330,7 +330,7 @@ namespace dorviBex
 						}
 						finally
 						{
-							if (AttributeRestore != 0)
+							if ((fi.Attributes & (FileAttributes.ReadOnly | FileAttributes.System)) != 0)
 							{
 								if (iDestDir.Equals(iSourceDir))
 								{
@@ -358,7 +358,7 @@ namespace dorviBex
 					string SubDir = SrcSubDir;
 					if(SubDir.StartsWith(iSourceDir))
 						SubDir = SubDir.Substring(iSourceDir.Length);
-					ReplaceInFiles(iSourceDir+SubDir+"\\", iDestDir+SubDir+"\\", 
+					ReplaceInFiles(iSourceDir+SubDir+Path.DirectorySeparatorChar, iDestDir+SubDir+Path.DirectorySeparatorChar, 
 						Recursive, ToLower, Extensions, iRegexStrArray, ref ProcessedCount);
 				}
 			}

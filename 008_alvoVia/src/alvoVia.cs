@@ -12,7 +12,7 @@ namespace alvoVia
         {
             Console.WriteLine("Bulk file Line Count tool version 1.0. Copyright 2008 - welriria.com");
 
-            string SourceDir = ".\\";
+            string SourceDir = "." + Path.DirectorySeparatorChar;
             string NamePattern = "*.*";
             bool NameParam = false;
             bool R = false;
@@ -80,7 +80,7 @@ namespace alvoVia
                                 SourceDir = args[i + 1];
                                 if (!SourceDir.EndsWith("/") && !SourceDir.EndsWith("\\"))
                                 {
-                                    SourceDir = SourceDir + "\\";
+                                    SourceDir = SourceDir + Path.DirectorySeparatorChar;
                                 }
 
                                 if (!Directory.Exists(SourceDir))
@@ -201,7 +201,7 @@ namespace alvoVia
                         tName = tName.Substring(iSourceDir.Length);
                     }
 
-                    CountLines(iSourceDir + tName + "\\", iNamePattern, Recursive, CountEmptyLines, Verbose, ref ProcessedCount, ref LineCount);
+                    CountLines(iSourceDir + tName + Path.DirectorySeparatorChar, iNamePattern, Recursive, CountEmptyLines, Verbose, ref ProcessedCount, ref LineCount);
                 }
             }
         }

@@ -17,8 +17,8 @@ namespace nortaFen
 		{
 
 			System.Console.WriteLine("Bulk file rename tool version 1.0. Copyright 2008 - welriria.com");
-			string iSourceDir = ".\\";
-			string iDestDir = ".\\";
+			string iSourceDir = "." + Path.DirectorySeparatorChar;
+			string iDestDir = "." + Path.DirectorySeparatorChar;
 
 			// The default matches the whole file name and captures it as $1.
 			string iFindText = "^(.*)$";
@@ -93,7 +93,7 @@ namespace nortaFen
 								// must end in a separator.
 								if (!iSourceDir.EndsWith("/") && !iSourceDir.EndsWith("\\"))
 								{
-									iSourceDir += "\\";
+									iSourceDir += Path.DirectorySeparatorChar;
 								}
 								if (!System.IO.Directory.Exists(iSourceDir))
 									{
@@ -121,7 +121,7 @@ namespace nortaFen
 									iDestDir = args[j+1];
 									if (!iDestDir.EndsWith("/") && !iDestDir.EndsWith("\\"))
 									{
-										iDestDir += "\\";
+										iDestDir += Path.DirectorySeparatorChar;
 									}
 									// This is set before the existence check, so a folder that
 									// gets created still counts as specified.
@@ -198,7 +198,7 @@ namespace nortaFen
 		}
 
 
-		//source and destination dir parameters should have trailing '\'. Recursive param tells whether to search sub directories too.								
+		//source and destination dir parameters should have a trailing separator. Recursive param tells whether to search sub directories too.								
 		// FromName is regular expression name of files to find, which is obtained by using RegEx class in .NET
 		//	ToName is the new replacement name for the files which can use the regular expression Groups captured by $1, $2 and so on.
 
@@ -320,7 +320,7 @@ namespace nortaFen
 					// The subfolder name is appended to both paths, so the destination mirrors the
 					// source tree. The trailing separator keeps the string concatenation below
 					// valid.
-					RenameFiles(iSourceDir + shortname + "\\",iDestDir + shortname + "\\",FromName,ToName,iCaseMatters, Recursive,ref ProcessedCount);
+					RenameFiles(iSourceDir + shortname + Path.DirectorySeparatorChar,iDestDir + shortname + Path.DirectorySeparatorChar,FromName,ToName,iCaseMatters, Recursive,ref ProcessedCount);
 				}
 
 			}

@@ -16,8 +16,8 @@ namespace belmeMex
 		{
 			Console.WriteLine("Bulk file Find/Replace tool version " +
 				VERSION + ". Copyright 2008 - toolvendor.example");
-			string lsSourceDir = ".\\"; // current directory is default
-			string lsDestDir = ".\\"; // current directory is default
+			string lsSourceDir = "." + System.IO.Path.DirectorySeparatorChar; // current directory is default
+			string lsDestDir = "." + System.IO.Path.DirectorySeparatorChar; // current directory is default
 			string lsFindStr, lsRegexStr; 
 			lsFindStr = null; // this is a simple find string
 			lsRegexStr = null; // this is a regular expression string
@@ -162,11 +162,11 @@ namespace belmeMex
 							{
 								lsSourceDir = args[i + 1];
 								// A separator is added because folder and file names are later
-								// joined by plain concatenation. Example: "C:\data" becomes
-								// "C:\data\".
+								// joined by plain concatenation. Example: "data" becomes
+								// "data/".
 								if(! lsSourceDir.EndsWith("/") && ! lsSourceDir.EndsWith("\\"))
 								{
-									lsSourceDir += "\\";
+									lsSourceDir += System.IO.Path.DirectorySeparatorChar;
 								}
 								if(! System.IO.Directory.Exists(lsSourceDir)) 
 								{
@@ -195,7 +195,7 @@ namespace belmeMex
 								lsDestDir = args[i + 1];
 								if(! lsDestDir.EndsWith("/") && ! lsDestDir.EndsWith("\\"))
 								{
-									lsDestDir += "\\";
+									lsDestDir += System.IO.Path.DirectorySeparatorChar;
 								}
 								// This flag is set even when the folder already exists. It keeps
 								// the destination from being reset to the source folder below.
@@ -368,13 +368,13 @@ namespace belmeMex
 						ioStreamIn.Close();
 					}
 					// Regex mode always enters this block, while plain find mode enters only when
-					// the text occurs in the file; whether a regex file is written is decided
-					// after matching.
-					if((iFindStr != null && contents.IndexOf(iFindStr) > -1) || 
+					// the text occurs in the file (in any case without -casesens); whether a
+					// regex file is written is decided after matching.
+					if((iFindStr != null && contents.IndexOf(iFindStr, iCaseMatters ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase) > -1) || 
 						iRegexStr != null)
 					{
-						// Zero means attributes were left alone. A nonzero value also tells the
-						// finally block below to restore them.
+						// Zero means attributes were left alone; it is also zero for a file that
+						// was only read-only, so the finally block below tests the flags instead.
 						System.IO.FileAttributes lOrigAttrs = 0;
 						if((loFileRef.Attributes & System.IO.FileAttributes.ReadOnly) != 0 || 
 							(loFileRef.Attributes & System.IO.FileAttributes.Hidden) != 0)
@@ -389,34 +389,35 @@ namespace belmeMex
 								System.IO.File.SetAttributes(iSourceDir + filename, lOrigAttrs);
 							}
 						}
+						string lsRegexStr = iRegexStr;
 						if(iFindStr != null) 
 						{
 							if(! iCaseMatters) 
 							{ //just convert the string to regular expression format
 								// Case-insensitive plain find is turned into an escaped regex so
 								// IgnoreCase can apply, with the find text taken literally. This
-								// reassigns the parameter only, so each file and each recursive
-								// call still gets the caller's null in find mode.
-								iRegexStr = System.Text.RegularExpressions.Regex.Escape(iFindStr);
+								// sets a local copy only, so each file and each recursive call
+								// still gets the caller's null in find mode.
+								lsRegexStr = System.Text.RegularExpressions.Regex.Escape(iFindStr);
 							}
 							else
 							{
 								// Case-sensitive plain find does an ordinary string replace and
-								// skips the regex block, since iRegexStr stays null here.
+								// skips the regex block, since lsRegexStr stays null here.
 								contents = contents.Replace(iFindStr, iToStr);
 							}
 						}
-						if(iRegexStr != null) 
+						if(lsRegexStr != null) 
 						{
 							Console.WriteLine("Replacing regular expression pattern " +
-								iRegexStr);
+								lsRegexStr);
 							System.Text.RegularExpressions.RegexOptions loRegexOptions =
 								System.Text.RegularExpressions.RegexOptions.Multiline |
 								System.Text.RegularExpressions.RegexOptions.Compiled;
 							if(! iCaseMatters)
 								loRegexOptions = loRegexOptions |
 									System.Text.RegularExpressions.RegexOptions.IgnoreCase;
-							Regex loRegexObj = getRegex(iRegexStr, loRegexOptions);
+							Regex loRegexObj = getRegex(lsRegexStr, loRegexOptions);
 							if(loRegexObj.IsMatch(contents))
 							{
 								contents = loRegexObj.Replace(contents, iToStr);
@@ -447,7 +448,7 @@ namespace belmeMex
 							// loFileRef.Attributes is read before the attributes are cleared, and
 							// FileInfo keeps that first snapshot, so the original flags are put
 							// back here.
-							if(lOrigAttrs != 0 && iDestDir.Equals(iSourceDir)) 
+							if((loFileRef.Attributes & (System.IO.FileAttributes.ReadOnly | System.IO.FileAttributes.Hidden)) != 0 && iDestDir.Equals(iSourceDir)) 
 							{
 								System.IO.File.SetAttributes(iSourceDir + filename, 
 									loFileRef.Attributes); // set original attrs back
@@ -481,8 +482,8 @@ namespace belmeMex
 					}
  					// The subfolder layout is mirrored under the destination; missing destination
  					// folders are created at the top of the recursive call.
- 					ReplaceInFiles(iSourceDir + thissubdir + "\\", 
-											iDestDir + thissubdir + "\\",
+ 					ReplaceInFiles(iSourceDir + thissubdir + System.IO.Path.DirectorySeparatorChar, 
+											iDestDir + thissubdir + System.IO.Path.DirectorySeparatorChar,
 											iNamePattern,
 											iFindStr, iRegexStr, iToStr, 
 											iCaseMatters, Recursive, ref ProcessedCount);

@@ -110,8 +110,8 @@ namespace talviLin
 			{
 				string resolvedUrl = ResolveSchemaUrl(childSchemaUrl, parentSchemaUrl);
 				// The folder comes from the location as written in the schema, so a child at
-				// "sub/b.xsd" lands in a "sub" subfolder.
-				string dirNameToSaveUrl = GetDirNameToSaveUrl(childSchemaUrl, url, originalDir);
+				// "sub/b.xsd" lands in a "sub" subfolder of the parent's folder.
+				string dirNameToSaveUrl = GetDirNameToSaveUrl(childSchemaUrl, parentSchemaUrl, dir);
 				downloadSchema(resolvedUrl, dirNameToSaveUrl, originalDir);
 			}
 		}
@@ -200,8 +200,8 @@ namespace talviLin
 		{
 			int fileNameIndex = url.LastIndexOf('/');
 			// Keeps the trailing slash so the remainder is a folder path; a url ending in / is
-			// left whole.
-			if (fileNameIndex > -1 && fileNameIndex < url.Length-1)
+			// left whole, and one with no / has an empty folder path.
+			if (fileNameIndex < url.Length-1)
 			{
 				url = url.Substring(0,fileNameIndex+1);
 			}

@@ -1,0 +1,56 @@
+using Xunit;
+
+namespace Tools.Tests
+{
+	public class DrataZoTests
+	{
+		const string Tool = "005_drataZo";
+
+		[Fact]
+		public void SplitsIntoNumberedParts()
+		{
+			using Workspace ws = new Workspace();
+			ws.Write("web.log", "1\n2\n3\n4\n5\n");
+
+			var (code, output) = ws.Run(Tool, "-fname", "web.log", "-numlines", "2");
+
+			Assert.Equal(0, code);
+			Assert.Contains("3 number of files were created.", output);
+			Assert.Equal("1\n2\n", ws.Read("web_1.log"));
+			Assert.Equal("3\n4\n", ws.Read("web_2.log"));
+			Assert.Equal("5\n", ws.Read("web_3.log"));
+		}
+
+		[Fact]
+		public void ExactMultipleMakesNoEmptyPartAndNameWithoutDotGetsSuffix()
+		{
+			using Workspace ws = new Workspace();
+			ws.Write("data", "1\n2\n3\n4\n");
+
+			var (code, output) = ws.Run(Tool, "-fname", "data", "-numlines", "2");
+
+			Assert.Equal(0, code);
+			Assert.Contains("2 number of files were created.", output);
+			Assert.Equal("3\n4\n", ws.Read("data_2"));
+			Assert.False(ws.Exists("data_3"));
+		}
+
+		[Fact]
+		public void RejectsBadNumberMissingNameAndMissingFile()
+		{
+			using Workspace ws = new Workspace();
+
+			var (code, output) = ws.Run(Tool, "-fname", "web.log", "-numlines", "ten");
+			Assert.Equal(1, code);
+			Assert.Contains("'ten' is not a valid number.", output);
+
+			(code, output) = ws.Run(Tool, "-numlines", "2");
+			Assert.Equal(1, code);
+			Assert.Contains("-fname (files to process) must be specified.", output);
+
+			(code, output) = ws.Run(Tool, "-fname", "nosuch.log");
+			Assert.Equal(1, code);
+			Assert.Contains("nosuch.log", output);
+		}
+	}
+}
