@@ -67,6 +67,7 @@ namespace Tools.Tests
 
 			Assert.Equal(0, code);
 			Assert.Contains("Download Complete.", output);
+			Assert.DoesNotContain("lies outside", output);
 			Assert.Equal(new[] { "out/common.xsd", "out/main.xsd", "out/sub/more.xsd", "out/sub/types.xsd" }, Files(ws, "out"));
 			Assert.Equal(ws.Read("srv/sub/types.xsd"), ws.Read("out/sub/types.xsd"));
 		}
