@@ -38,6 +38,35 @@ namespace Tools.Tests
 		}
 
 		[Fact]
+		public void ReadsHexadecimalReferences()
+		{
+			using Workspace ws = new Workspace();
+			ws.Write("h.xml", "<a>x&#x1;y&#xE9;z&#65;&#2;</a>");
+
+			var (code, output) = ws.Run(Tool, "h.xml");
+			Assert.Equal(0, code);
+			Assert.Contains("2 number of invalid xml characters were removed.", output);
+			Assert.Equal("<a>xy&#xE9;z&#65;</a>\n", ws.Read("h.xml.fixed"));
+
+			(code, output) = ws.Run(Tool, "-replace", "?", "h.xml");
+			Assert.Equal(0, code);
+			Assert.Equal("<a>x?y&#xE9;z&#65;?</a>\n", ws.Read("h.xml.fixed"));
+		}
+
+		[Fact]
+		public void KeepsCharactersAboveFFFF()
+		{
+			using Workspace ws = new Workspace();
+			ws.Write("e.xml", "<a>smile \U0001F600 caf\u00E9 &#65536;&#x1F600;&#xD800;&#xFFFF;</a>\n");
+
+			var (code, output) = ws.Run(Tool, "e.xml");
+
+			Assert.Equal(0, code);
+			Assert.Contains("2 number of invalid xml characters were removed.", output);
+			Assert.Equal("<a>smile \U0001F600 caf\u00E9 &#65536;&#x1F600;</a>\n", ws.Read("e.xml.fixed"));
+		}
+
+		[Fact]
 		public void RejectsOptionsWithoutValuesAndMissingFile()
 		{
 			using Workspace ws = new Workspace();

@@ -92,6 +92,22 @@ namespace Tools.Tests
 		}
 
 		[Fact]
+		public void FollowsACycleOfSchemasOnce()
+		{
+			using Workspace ws = new Workspace();
+			ws.Write("srv/a.xsd", Head + "<xs:include schemaLocation=\"a.xsd\"/><xs:include schemaLocation=\"b.xsd\"/></xs:schema>");
+			ws.Write("srv/b.xsd", Head + "<xs:include schemaLocation=\"c.xsd\"/></xs:schema>");
+			ws.Write("srv/c.xsd", Head + "<xs:include schemaLocation=\"a.xsd\"/></xs:schema>");
+			using Server server = new Server(ws.PathOf("srv"));
+
+			var (code, output) = ws.Run(Tool, "-url", server.Url + "a.xsd", "-dir", "out");
+
+			Assert.Equal(0, code);
+			Assert.Contains("Download Complete.", output);
+			Assert.Equal(new[] { "out/a.xsd", "out/b.xsd", "out/c.xsd" }, Files(ws, "out"));
+		}
+
+		[Fact]
 		public void RejectsMissingAndUnknownOptions()
 		{
 			using Workspace ws = new Workspace();

@@ -218,15 +218,15 @@ namespace selnoNia
 
 				newpos += 2;	// move past &#
 
-				// This is the text between "&#" and ';'. For "a&#1;b" it is "1", which gives char
-				// 0x1. That char is invalid, so the reference is dropped or replaced and the count
-				// rises by 1.
+				// This is the text between "&#" and ';'. For "a&#1;b" it is "1", and for "a&#x1;b"
+				// it is "x1", read as hexadecimal; both give character 0x1. That character is
+				// invalid, so the reference is dropped or replaced and the count rises by 1.
 				string entity = line.Substring(newpos, (EndSeqPos - newpos));
 
 				// If Entity leads to invalid char, don't add to output,
 				// otherwise the numeric entity is kept as it is.
 
-				char character = (char) Convert.ToInt32(entity);
+				int character = entity.StartsWith('x') ? Convert.ToInt32(entity.Substring(1), 16) : Convert.ToInt32(entity);
 
 				if (IsInvalidChar(character))
 				{
@@ -267,7 +267,12 @@ namespace selnoNia
 			for (int i = 0; i < length; i++)
 			{
 				char max = line[i];
-				if (IsInvalidChar(line[i]))
+				// A surrogate pair is one character from U+10000 to U+10FFFF, which is valid.
+				if (char.IsSurrogatePair(line, i))
+				{
+					newline.Append(line, i++, 2);
+				}
+				else if (IsInvalidChar(line[i]))
 				{
 					InvalidCount++;
 
@@ -289,10 +294,10 @@ namespace selnoNia
 		}
 
 		/// <summary>
-		/// Invalid means every char outside tab, LF, CR, 0x20 to 0xD7FF and 0xE000 to 0xFFFD, so
-		/// surrogate halves, 0xFFFE and 0xFFFF all count as invalid.
+		/// Invalid means every character outside tab, LF, CR, 0x20 to 0xD7FF, 0xE000 to 0xFFFD and
+		/// 0x10000 to 0x10FFFF, so lone surrogate halves, 0xFFFE and 0xFFFF all count as invalid.
 		/// </summary>
-		private static bool IsInvalidChar(char current)
+		private static bool IsInvalidChar(int current)
 		{
 		
 			if (current == (char) 0x9)

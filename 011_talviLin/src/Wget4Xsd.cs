@@ -7,6 +7,9 @@ namespace talviLin
 {
 	class Wget4Xsd
 	{
+		// The full paths of the schema files parsed in this run.
+		private static HashSet<string> parsedFiles = new HashSet<string>();
+
 		static int Main(string[] args)
 		{
 			if (args.Length < 2)
@@ -101,11 +104,15 @@ namespace talviLin
 				WebClient webClient = new WebClient();
 				webClient.DownloadFile(url, fileName);
 			}
+			// A file is parsed once in a run, so a cycle of schemas ends at its second visit.
+			if (!parsedFiles.Add(Path.GetFullPath(fileName)))
+			{
+				return;
+			}
 			SchemaFinder schemaFinder = new SchemaFinder(fileName);
 			IList<string> childSchemas = schemaFinder.GetChildSchemas();
 			string parentSchemaUrl = GetUrlWithoutFileName(url);
-			// Each child is downloaded and parsed before the next sibling; a cycle of schemas ends
-			// because the second visit finds the file present.
+			// Each child is downloaded and parsed before the next sibling.
 			foreach (string childSchemaUrl in childSchemas)
 			{
 				string resolvedUrl = ResolveSchemaUrl(childSchemaUrl, parentSchemaUrl);
