@@ -1,3 +1,5 @@
+using System.IO;
+using System.Text;
 using Xunit;
 
 namespace Tools.Tests
@@ -12,7 +14,9 @@ namespace Tools.Tests
 			using Workspace ws = new Workspace();
 			// The top folder holds only a capitalised match, so neither the file order nor the
 			// first file can hide a fault in the subfolder.
-			ws.Write("src/a.txt", "Hello world");
+			// a.txt is saved in a single-byte code page and keeps its bytes.
+			ws.Write("src/a.txt", "");
+			File.WriteAllBytes(ws.PathOf("src/a.txt"), Encoding.Latin1.GetBytes("Hello w\u00f6rld"));
 			ws.Write("src/sub/b.txt", "hello world, HELLO");
 			ws.Write("src/sub/c.txt", "nothing");
 			ws.Write("src/sub/d.log", "hello");
@@ -21,11 +25,11 @@ namespace Tools.Tests
 
 			Assert.Equal(0, code);
 			Assert.Contains("2 number of files were modified.", output);
-			Assert.Equal("bye world", ws.Read("out/a.txt"));
+			Assert.Equal(Encoding.Latin1.GetBytes("bye w\u00f6rld"), File.ReadAllBytes(ws.PathOf("out/a.txt")));
 			Assert.Equal("bye world, bye", ws.Read("out/sub/b.txt"));
 			Assert.Equal("nothing", ws.Read("out/sub/c.txt"));
 			Assert.False(ws.Exists("out/sub/d.log"));
-			Assert.Equal("Hello world", ws.Read("src/a.txt"));
+			Assert.Equal(Encoding.Latin1.GetBytes("Hello w\u00f6rld"), File.ReadAllBytes(ws.PathOf("src/a.txt")));
 		}
 
 		[Fact]
@@ -44,7 +48,7 @@ namespace Tools.Tests
 		}
 
 		[Fact]
-		public void RegexModeUsesGroupsAndSkipsFilesWithoutMatch()
+		public void RegexModeUsesGroupsAndCopiesFilesWithoutMatch()
 		{
 			using Workspace ws = new Workspace();
 			ws.Write("src/a.txt", "id=12\nID=7\n");
@@ -55,7 +59,7 @@ namespace Tools.Tests
 			Assert.Equal(0, code);
 			Assert.Contains("1 number of files were modified.", output);
 			Assert.Equal("[12]\n[7]\n", ws.Read("out/a.txt"));
-			Assert.False(ws.Exists("out/b.txt"));
+			Assert.Equal("none", ws.Read("out/b.txt"));
 		}
 
 		[Fact]

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 namespace Tools.Tests
@@ -13,8 +14,9 @@ namespace Tools.Tests
 		{
 			using Workspace ws = new Workspace();
 			ws.Write("site/Index.HTML", "<a href=\"Sub/Other.htm\">Go</a><img src='Pic.GIF'>\n");
-			ws.Write("site/Sub/Other.htm", "<script>location = 'Index.HTML';</script>\n");
 			ws.Write("site/Sub/Deep/A.TXT", "<a href=\"Keep.HTM\">");
+			// A page saved in a single-byte code page keeps its bytes.
+			File.WriteAllBytes(ws.PathOf("site/Sub/Other.htm"), Encoding.Latin1.GetBytes("<script>location = 'Index.HTML';</script> caf\u00e9\n"));
 
 			var (code, output) = ws.Run(Tool, "-srcdir", "site", "-r");
 
@@ -22,7 +24,7 @@ namespace Tools.Tests
 			Assert.Contains("2 number of files were edited.", output);
 			Assert.Contains("3 number of files were renamed.", output);
 			Assert.Equal("<a href=\"sub/other.htm\">Go</a><img src='pic.gif'>\n", ws.Read("site/index.html"));
-			Assert.Equal("<script>location = 'index.html';</script>\n", ws.Read("site/sub/other.htm"));
+			Assert.Equal(Encoding.Latin1.GetBytes("<script>location = 'index.html';</script> caf\u00e9\n"), File.ReadAllBytes(ws.PathOf("site/sub/other.htm")));
 			Assert.Equal("<a href=\"Keep.HTM\">", ws.Read("site/sub/deep/a.txt"));
 			Assert.Equal(new[] { "sub" }, Directory.GetDirectories(ws.PathOf("site")).Select(Path.GetFileName));
 		}

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Text;
 using Xunit;
 
 namespace Tools.Tests
@@ -10,7 +12,7 @@ namespace Tools.Tests
 		public void SplitsIntoNumberedParts()
 		{
 			using Workspace ws = new Workspace();
-			ws.Write("web.log", "1\n2\n3\n4\n5\n");
+			File.WriteAllBytes(ws.PathOf("web.log"), Encoding.Latin1.GetBytes("1\n2\n3\n4\ncaf\u00e9\n"));
 
 			var (code, output) = ws.Run(Tool, "-fname", "web.log", "-numlines", "2");
 
@@ -18,21 +20,23 @@ namespace Tools.Tests
 			Assert.Contains("3 number of files were created.", output);
 			Assert.Equal("1\n2\n", ws.Read("web_1.log"));
 			Assert.Equal("3\n4\n", ws.Read("web_2.log"));
-			Assert.Equal("5\n", ws.Read("web_3.log"));
+			// A file in a single-byte code page keeps its bytes.
+			Assert.Equal(Encoding.Latin1.GetBytes("caf\u00e9\n"), File.ReadAllBytes(ws.PathOf("web_3.log")));
 		}
 
 		[Fact]
 		public void ExactMultipleMakesNoEmptyPartAndNameWithoutDotGetsSuffix()
 		{
 			using Workspace ws = new Workspace();
-			ws.Write("data", "1\n2\n3\n4\n");
+			// The dots in the folder's name are no extension.
+			ws.Write("v1.0/data", "1\n2\n3\n4\n");
 
-			var (code, output) = ws.Run(Tool, "-fname", "data", "-numlines", "2");
+			var (code, output) = ws.Run(Tool, "-fname", "v1.0/data", "-numlines", "2");
 
 			Assert.Equal(0, code);
 			Assert.Contains("2 number of files were created.", output);
-			Assert.Equal("3\n4\n", ws.Read("data_2"));
-			Assert.False(ws.Exists("data_3"));
+			Assert.Equal("3\n4\n", ws.Read("v1.0/data_2"));
+			Assert.False(ws.Exists("v1.0/data_3"));
 		}
 
 		[Fact]

@@ -12,15 +12,15 @@ namespace Tools.Tests
 		public void RemovesInvalidCharsAndReferencesIntoFixedFile()
 		{
 			using Workspace ws = new Workspace();
-			ws.Write("a.xml", "<a>x&#1;y\u0001z&#65;</a>\n<b>ok &# no end</b>\n");
+			ws.Write("a.xml", "<a>x&#1;y\u0001z&#65;</a>\n<b>ok &#; &# no end</b>\n");
 
 			var (code, output) = ws.Run(Tool, "a.xml");
 
 			Assert.Equal(0, code);
 			Assert.Contains("2 number of invalid xml characters were removed.", output);
 			Assert.Contains("Output written to a.xml.fixed file.", output);
-			Assert.Equal("<a>xyz&#65;</a>\n<b>ok &# no end</b>\n", ws.Read("a.xml.fixed"));
-			Assert.Equal("<a>x&#1;y\u0001z&#65;</a>\n<b>ok &# no end</b>\n", ws.Read("a.xml"));
+			Assert.Equal("<a>xyz&#65;</a>\n<b>ok &#; &# no end</b>\n", ws.Read("a.xml.fixed"));
+			Assert.Equal("<a>x&#1;y\u0001z&#65;</a>\n<b>ok &#; &# no end</b>\n", ws.Read("a.xml"));
 		}
 
 		[Fact]

@@ -10,18 +10,18 @@ namespace Tools.Tests
 		public void KeepsOnlyWholeLineMatchesInTree()
 		{
 			using Workspace ws = new Workspace();
-			ws.Write("src/a.txt", "keep 1\ndrop\nKEEP 2\nnot keep 3\n");
+			ws.Write("src/a.txt", "keep 1\ndrop\nKEEP 2\nnot keep 3\nx\nnot x\n");
 			ws.Write("src/sub/b.txt", "keep\nx\n");
 			ws.Write("src/c.log", "drop\n");
 
-			var (code, output) = ws.Run(Tool, "-srcdir", "src", "-destdir", "out", "-regex", "keep.*", "-fname", "*.txt", "-r");
+			var (code, output) = ws.Run(Tool, "-srcdir", "src", "-destdir", "out", "-regex", "keep.*|x", "-fname", "*.txt", "-r");
 
 			Assert.Equal(0, code);
 			Assert.Contains("2 number of files were modified.", output);
-			Assert.Equal("keep 1\nKEEP 2\n", ws.Read("out/a.txt"));
-			Assert.Equal("keep\n", ws.Read("out/sub/b.txt"));
+			Assert.Equal("keep 1\nKEEP 2\nx\n", ws.Read("out/a.txt"));
+			Assert.Equal("keep\nx\n", ws.Read("out/sub/b.txt"));
 			Assert.False(ws.Exists("out/c.log"));
-			Assert.Equal("keep 1\ndrop\nKEEP 2\nnot keep 3\n", ws.Read("src/a.txt"));
+			Assert.Equal("keep 1\ndrop\nKEEP 2\nnot keep 3\nx\nnot x\n", ws.Read("src/a.txt"));
 		}
 
 		[Fact]

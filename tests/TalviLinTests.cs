@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -53,6 +57,55 @@ namespace Tools.Tests
 			}
 		}
 
+		/// <summary>
+		/// Serves the files under root over https on 127.0.0.1 with a certificate of its own, which
+		/// a tool started with SSL_CERT_FILE=certFile trusts.
+		/// </summary>
+		sealed class TlsServer : IDisposable
+		{
+			readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			public readonly string Url;
+
+			public TlsServer(string root, string certFile)
+			{
+				using RSA key = RSA.Create(2048);
+				CertificateRequest request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+				SubjectAlternativeNameBuilder names = new SubjectAlternativeNameBuilder();
+				names.AddIpAddress(IPAddress.Loopback);
+				request.CertificateExtensions.Add(names.Build());
+				X509Certificate2 certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+				File.WriteAllText(certFile, certificate.ExportCertificatePem());
+				listener.Start();
+				Url = "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+				Task.Run(() =>
+				{
+					while (true)
+					{
+						TcpClient client;
+						try { client = listener.AcceptTcpClient(); }
+						catch (Exception) { return; }
+						using (client)
+						using (SslStream stream = new SslStream(client.GetStream()))
+						{
+							stream.AuthenticateAsServer(certificate);
+							StreamReader reader = new StreamReader(stream);
+							string path = Path.Combine(root, reader.ReadLine().Split(' ')[1].TrimStart('/'));
+							while (reader.ReadLine().Length > 0) { }
+							byte[] body = File.Exists(path) ? File.ReadAllBytes(path) : new byte[0];
+							string head = (File.Exists(path) ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n";
+							stream.Write(Encoding.ASCII.GetBytes(head));
+							stream.Write(body);
+						}
+					}
+				});
+			}
+
+			public void Dispose()
+			{
+				listener.Stop();
+			}
+		}
+
 		[Fact]
 		public void DownloadsSchemaTreeMirroringServerLayout()
 		{
@@ -76,7 +129,8 @@ namespace Tools.Tests
 		public void SkipsLocationsOutsideDirAndFilesAlreadyThere()
 		{
 			using Workspace ws = new Workspace();
-			ws.Write("srv/a/main.xsd", Head + "<xs:import schemaLocation=\"../up.xsd\"/><xs:include schemaLocation=\"kept.xsd\"/></xs:schema>");
+			// The second location climbs above the host's root.
+			ws.Write("srv/a/main.xsd", Head + "<xs:import schemaLocation=\"../up.xsd\"/><xs:import schemaLocation=\"../../../../up.xsd\"/><xs:include schemaLocation=\"kept.xsd\"/></xs:schema>");
 			ws.Write("srv/up.xsd", Head + "</xs:schema>");
 			ws.Write("srv/a/kept.xsd", Head + "</xs:schema>");
 			ws.Write("out/kept.xsd", "local");
@@ -105,6 +159,24 @@ namespace Tools.Tests
 			Assert.Equal(0, code);
 			Assert.Contains("Download Complete.", output);
 			Assert.Equal(new[] { "out/a.xsd", "out/b.xsd", "out/c.xsd" }, Files(ws, "out"));
+		}
+
+		[Fact]
+		public void FetchesAnAbsoluteHttpsLocation()
+		{
+			using Workspace ws = new Workspace();
+			ws.Environment["SSL_CERT_FILE"] = ws.PathOf("cert.pem");
+			ws.Write("tls/t.xsd", Head + "</xs:schema>");
+			using TlsServer tls = new TlsServer(ws.PathOf("tls"), ws.PathOf("cert.pem"));
+			ws.Write("srv/main.xsd", Head + "<xs:import schemaLocation=\"" + tls.Url + "t.xsd\"/></xs:schema>");
+			using Server server = new Server(ws.PathOf("srv"));
+
+			var (code, output) = ws.Run(Tool, "-url", server.Url + "main.xsd", "-dir", "out");
+
+			Assert.Equal(0, code);
+			Assert.Contains("Downloading " + tls.Url + "t.xsd", output);
+			string host = tls.Url.Substring("https://".Length);
+			Assert.Equal(new[] { "out/" + host + "t.xsd", "out/main.xsd" }, Files(ws, "out"));
 		}
 
 		[Fact]

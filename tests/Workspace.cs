@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 
@@ -11,6 +12,9 @@ namespace Tools.Tests
 	public sealed class Workspace : IDisposable
 	{
 		public readonly string Dir = Directory.CreateTempSubdirectory("tools-test-").FullName;
+
+		/// <summary>Environment variables set for the tool, beside the test's own.</summary>
+		public readonly Dictionary<string, string> Environment = new Dictionary<string, string>();
 
 		public string PathOf(string relative)
 		{
@@ -43,6 +47,8 @@ namespace Tools.Tests
 			foreach (string arg in args)
 				start.ArgumentList.Add(arg);
 			start.WorkingDirectory = Dir;
+			foreach (KeyValuePair<string, string> variable in Environment)
+				start.Environment[variable.Key] = variable.Value;
 			start.RedirectStandardOutput = true;
 			start.RedirectStandardError = true;
 			using (Process process = Process.Start(start))

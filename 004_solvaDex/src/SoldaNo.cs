@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Collections;
 namespace solvaDex
@@ -234,21 +235,19 @@ namespace solvaDex
 					// equals sourceDir the source is not truncated while it is still being read.
 					string tempName = GetTempName(iDestDir, fname);
 					string line = null;
-					using (StreamReader sr = new StreamReader(iSourceDir+fname))
+					Encoding encoding = GetFileEncoding(iSourceDir+fname);
+					using (StreamReader sr = new StreamReader(iSourceDir+fname, encoding))
 					{
-						using (StreamWriter sw = new StreamWriter(iDestDir+tempName))
+						using (StreamWriter sw = new StreamWriter(iDestDir+tempName, false, encoding))
 						{							
 							// The pattern is forced to span the whole line, so a bare "abc" keeps
-							// only lines equal to "abc" and not lines containing it. iRegexStr is
+							// only lines equal to "abc" and not lines containing it. The group
+							// makes the anchors hold for every alternative of "a|b". iRegexStr is
 							// a parameter, so once anchored it stays anchored for later files and
 							// for the recursive calls.
-							if (!iRegexStr.StartsWith("^"))
+							if (!iRegexStr.StartsWith("^") || !iRegexStr.EndsWith("$"))
 							{
-								iRegexStr = "^" + iRegexStr;
-							}
-							if (!iRegexStr.EndsWith("$"))
-							{
-								iRegexStr = iRegexStr + "$";
+								iRegexStr = "^(?:" + iRegexStr + ")$";
 							}
 							Regex rx = null;
 							{
@@ -318,6 +317,28 @@ namespace solvaDex
 				}			
 			}
 		}
+		// A file that is not valid UTF-8 is read and written as Latin-1, which keeps every byte of
+		// a single-byte code page such as windows-1252 as it was.
+		private static Encoding GetFileEncoding(string FileName)
+		{
+			UTF8Encoding utf8 = new UTF8Encoding(false, true);
+			try
+			{
+				using (StreamReader sr = new StreamReader(FileName, utf8))
+				{
+					char[] buffer = new char[4096];
+					while (sr.Read(buffer, 0, buffer.Length) > 0)
+					{
+					}
+				}
+				return utf8;
+			}
+			catch (DecoderFallbackException)
+			{
+				return Encoding.Latin1;
+			}
+		}
+
 		private static string GetTempName(string DirName, string FileName)
 		{
 			int i=0;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 
 namespace drataZo
 {
@@ -107,7 +108,8 @@ namespace drataZo
 		{
 			System.Console.WriteLine("Processing File "+iNamePattern);
 
-			StreamReader sr = new StreamReader(iNamePattern );
+			Encoding encoding = GetFileEncoding(iNamePattern);
+			StreamReader sr = new StreamReader(iNamePattern, encoding);
 			try
 			{
 				StreamWriter sw = null;
@@ -137,10 +139,10 @@ namespace drataZo
 
 							string newname = iNamePattern;
 							int dot_index = iNamePattern.LastIndexOf('.');
-							// A dot at index 0 (".log") is treated as no extension, so "_N" is
-							// appended at the end; otherwise "webserver.log" with count 2 becomes
-							// "webserver_2.log".
-							if(dot_index > 0)
+							// A dot that starts the file name (".log") or lies in a folder name
+							// ("../web") is treated as no extension, so "_N" is appended at the end;
+							// otherwise "webserver.log" with count 2 becomes "webserver_2.log".
+							if(dot_index > iNamePattern.LastIndexOfAny(new char[] {Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar}) + 1)
 							{
 								// The part number is inserted before the last dot, so "a.b.log"
 								// becomes "a.b_1.log".
@@ -152,7 +154,7 @@ namespace drataZo
 							}
 
 							System.Console.WriteLine("Starting "+ newname);
-							sw = new StreamWriter(newname);
+							sw = new StreamWriter(newname, false, encoding);
 
 						}
 
@@ -169,6 +171,28 @@ namespace drataZo
 			finally
 			{
 				sr.Close();
+			}
+		}
+
+		// A file that is not valid UTF-8 is read and written as Latin-1, which keeps every byte of
+		// a single-byte code page such as windows-1252 as it was.
+		private static Encoding GetFileEncoding(string FileName)
+		{
+			UTF8Encoding utf8 = new UTF8Encoding(false, true);
+			try
+			{
+				using (StreamReader sr = new StreamReader(FileName, utf8))
+				{
+					char[] buffer = new char[4096];
+					while (sr.Read(buffer, 0, buffer.Length) > 0)
+					{
+					}
+				}
+				return utf8;
+			}
+			catch (DecoderFallbackException)
+			{
+				return Encoding.Latin1;
 			}
 		}
 

@@ -224,11 +224,13 @@ namespace selnoNia
 				string entity = line.Substring(newpos, (EndSeqPos - newpos));
 
 				// If Entity leads to invalid char, don't add to output,
-				// otherwise the numeric entity is kept as it is.
+				// otherwise the numeric entity is kept as it is, as is text that is not a number
+				// ("&#;").
 
-				int character = entity.StartsWith('x') ? Convert.ToInt32(entity.Substring(1), 16) : Convert.ToInt32(entity);
+				int character;
+				bool isNumber = entity.StartsWith('x') ? int.TryParse(entity.Substring(1), System.Globalization.NumberStyles.AllowHexSpecifier, null, out character) : int.TryParse(entity, out character);
 
-				if (IsInvalidChar(character))
+				if (isNumber && IsInvalidChar(character))
 				{
 					InvalidCount++;
 

@@ -2,6 +2,7 @@ namespace dorviBex
 {
 	using System;
 	using System.IO;
+	using System.Text;
 	using System.Text.RegularExpressions;
 	using System.Collections;
 	
@@ -260,6 +261,7 @@ namespace dorviBex
 						try
 						{
 							bool FileProcessed=false;
+							Encoding FileEncoding = GetFileEncoding(iSourceDir+FileName);
 							// Each pattern pass rereads the file from the source path. When source
 							// and destination are the same, the second and third passes see the
 							// text already rewritten by the earlier passes.
@@ -267,7 +269,7 @@ namespace dorviBex
 							{
 								string fileContent = null;
 								// Read original content
-								using(StreamReader sr = new StreamReader(iSourceDir+FileName))
+								using(StreamReader sr = new StreamReader(iSourceDir+FileName, FileEncoding))
 									fileContent = sr.ReadToEnd();
 
 								// Compile regular expression
@@ -279,7 +281,7 @@ namespace dorviBex
 								if(iMatch.Success)
 								{
 									string outFile=iDestDir+FileName;
-									using(StreamWriter sw = new StreamWriter(outFile))
+									using(StreamWriter sw = new StreamWriter(outFile, false, FileEncoding))
 									{
 										try
 										{
@@ -361,6 +363,29 @@ namespace dorviBex
 					ReplaceInFiles(iSourceDir+SubDir+Path.DirectorySeparatorChar, iDestDir+SubDir+Path.DirectorySeparatorChar, 
 						Recursive, ToLower, Extensions, iRegexStrArray, ref ProcessedCount);
 				}
+			}
+		}
+
+		//**************************************************/	
+		// A file that is not valid UTF-8 is read and written as Latin-1, which keeps every byte of
+		// a single-byte code page such as windows-1252 as it was.
+		private static Encoding GetFileEncoding(string Name)
+		{
+			UTF8Encoding utf8 = new UTF8Encoding(false, true);
+			try
+			{
+				using(StreamReader sr = new StreamReader(Name, utf8))
+				{
+					char[] buffer = new char[4096];
+					while(sr.Read(buffer, 0, buffer.Length) > 0)
+					{
+					}
+				}
+				return utf8;
+			}
+			catch(DecoderFallbackException)
+			{
+				return Encoding.Latin1;
 			}
 		}
 

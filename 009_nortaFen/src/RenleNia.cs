@@ -251,7 +251,9 @@ namespace nortaFen
 					// the name is kept.
 					string newname = myregex.Replace(shortname,ToName);		
 
-					if (!newname.Equals(shortname))
+					// A file whose name stays the same is still moved when a destination
+					// directory is given.
+					if (!newname.Equals(shortname) || !Path.GetFullPath(iSourceDir).Equals(Path.GetFullPath(iDestDir)))
 					{
 						if (!newname.ToLower().Equals(shortname.ToLower()))
 						{
@@ -297,7 +299,7 @@ namespace nortaFen
 
 					}
 					// Every matching file is counted, including ones whose new name equals the old
-					// one and so were not touched.
+					// one in the same folder and so were not touched.
 					ProcessedCount += 1;
 					
 				}	

@@ -357,8 +357,9 @@ namespace belmeMex
 				try
 				{
 					string contents = null;
+					System.Text.Encoding loEncoding = GetFileEncoding(iSourceDir + filename);
 					System.IO.StreamReader ioStreamIn = 
-						new System.IO.StreamReader(iSourceDir + filename);
+						new System.IO.StreamReader(iSourceDir + filename, loEncoding);
 					try
 					{
 						contents = ioStreamIn.ReadToEnd();
@@ -420,12 +421,14 @@ namespace belmeMex
 							Regex loRegexObj = getRegex(lsRegexStr, loRegexOptions);
 							if(loRegexObj.IsMatch(contents))
 							{
-								contents = loRegexObj.Replace(contents, iToStr);
+								// A plain find takes its replacement literally, so "$" is escaped.
+								contents = loRegexObj.Replace(contents, iFindStr != null ? iToStr.Replace("$", "$$") : iToStr);
 							}
 							else
 							{
-								// Null contents marks "no match", so the write below is skipped
-								// and the file is not counted as modified.
+								// Null contents marks "no match", so the write below is skipped,
+								// the file is only copied to a separate destination, and it is not
+								// counted as modified.
 								contents = null;
 							}
 						}
@@ -438,9 +441,13 @@ namespace belmeMex
 							{
 								string fileLocal = iDestDir + filename;
 								ioStreamOut = 
-									new System.IO.StreamWriter(fileLocal); 
+									new System.IO.StreamWriter(fileLocal, false, loEncoding); 
 								ioStreamOut.Write(contents);
 								ProcessedCount++;
+							}
+							else if(! iSourceDir.Equals(iDestDir)) 
+							{
+								loFileRef.CopyTo(iDestDir + filename, true);
 							}
 						}
 						finally
@@ -488,6 +495,30 @@ namespace belmeMex
 											iFindStr, iRegexStr, iToStr, 
 											iCaseMatters, Recursive, ref ProcessedCount);
 				}
+			}
+		}
+
+		/// <summary>
+		/// A file that is not valid UTF-8 is read and written as Latin-1, which keeps every byte
+		/// of a single-byte code page such as windows-1252 as it was.
+		/// </summary>
+		private static System.Text.Encoding GetFileEncoding(string fileName)
+		{
+			System.Text.UTF8Encoding utf8 = new System.Text.UTF8Encoding(false, true);
+			try
+			{
+				using(System.IO.StreamReader reader = new System.IO.StreamReader(fileName, utf8))
+				{
+					char[] buffer = new char[4096];
+					while(reader.Read(buffer, 0, buffer.Length) > 0)
+					{
+					}
+				}
+				return utf8;
+			}
+			catch(System.Text.DecoderFallbackException)
+			{
+				return System.Text.Encoding.Latin1;
 			}
 		}
 

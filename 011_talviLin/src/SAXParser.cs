@@ -45,6 +45,8 @@ namespace talviLin
 				bool isEmptyElement;
 				System.Collections.Hashtable attrsTable;
 
+				// Read never returns a Document node, so the start of the document is raised here.
+				StartDocument();
 				// Only XmlException is caught, so a malformed file prints its message and ends the
 				// parse early, keeping whatever handlers already saw.
 				while (reader.Read())
@@ -102,10 +104,18 @@ namespace talviLin
 							}
 					}
 				}
+				EndDocument();
 			}
 			catch (XmlException ex)
 			{
 				Console.WriteLine(ex.Message);
+			}
+			finally
+			{
+				if (reader != null)
+				{
+					reader.Close();
+				}
 			}
 		}
 	}

@@ -79,7 +79,8 @@ namespace talviLin
 
 		private static void downloadSchema(string url, string dir, string originalDir)
 		{
-			dir = dir.Replace(@"\\", @"\");
+			// A leading double backslash (a network share) is kept.
+			dir = dir.Substring(0, 1) + dir.Substring(1).Replace(@"\\", @"\");
 			Console.WriteLine("Downloading " + url + " to " + dir);
 			string fileName = dir + GetFileNameFromUrl(url);
 			// Blocks relative locations climbing with ../ out of the folder given on the command
@@ -101,8 +102,10 @@ namespace talviLin
 			}
 			else
 			{
-				WebClient webClient = new WebClient();
-				webClient.DownloadFile(url, fileName);
+				using (WebClient webClient = new WebClient())
+				{
+					webClient.DownloadFile(url, fileName);
+				}
 			}
 			// A file is parsed once in a run, so a cycle of schemas ends at its second visit.
 			if (!parsedFiles.Add(Path.GetFullPath(fileName)))
@@ -149,7 +152,7 @@ namespace talviLin
 			{
 				return schemaUrl;
 			}
-			else if (schemaUrl.StartsWith("http://"))
+			else if (schemaUrl.StartsWith("http://") || schemaUrl.StartsWith("https://"))
 			{
 				return schemaUrl;
 			}
@@ -174,6 +177,11 @@ namespace talviLin
 				if (forwardSlashBeforeIndex > -1)
 				{
 					url = url.Remove(forwardSlashBeforeIndex + 1, (dotDotForwardSlashIndex + "../".Length) - (forwardSlashBeforeIndex + 1));
+				}
+				else
+				{
+					// No folder name stands before this ../, so the url is left as it is.
+					return url;
 				}
 				return ConsolidateUrl(url);
 			}
@@ -219,6 +227,10 @@ namespace talviLin
 			else if (url.StartsWith("http://"))
 			{
 				url = url.Substring("http://".Length);
+			}
+			else if (url.StartsWith("https://"))
+			{
+				url = url.Substring("https://".Length);
 			}
 			string extraSeparator = "";
 			if (!parentDir.EndsWith("/") && !url.StartsWith("/"))
