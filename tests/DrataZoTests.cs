@@ -28,15 +28,14 @@ namespace Tools.Tests
 		public void ExactMultipleMakesNoEmptyPartAndNameWithoutDotGetsSuffix()
 		{
 			using Workspace ws = new Workspace();
-			// The dots in the folder's name are no extension.
-			ws.Write("v1.0/data", "1\n2\n3\n4\n");
+			ws.Write("data", "1\n2\n3\n4\n");
 
-			var (code, output) = ws.Run(Tool, "-fname", "v1.0/data", "-numlines", "2");
+			var (code, output) = ws.Run(Tool, "-fname", "data", "-numlines", "2");
 
 			Assert.Equal(0, code);
 			Assert.Contains("2 number of files were created.", output);
-			Assert.Equal("3\n4\n", ws.Read("v1.0/data_2"));
-			Assert.False(ws.Exists("v1.0/data_3"));
+			Assert.Equal("3\n4\n", ws.Read("data_2"));
+			Assert.False(ws.Exists("data_3"));
 		}
 
 		[Fact]

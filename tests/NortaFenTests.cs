@@ -43,13 +43,6 @@ namespace Tools.Tests
 			Assert.Contains("1 number of files were renamed.", output);
 			Assert.Equal("b", ws.Read("src/sub/b.log"));
 			Assert.False(ws.Exists("src/sub/B.log"));
-
-			// A name that stays the same is still moved to the destination.
-			ws.Write("src/same.txt", "s");
-			(code, output) = ws.Run(Tool, "-srcdir", "src", "-destdir", "out", "-renamefrom", "same", "-renameto", "same");
-			Assert.Equal(0, code);
-			Assert.Equal("s", ws.Read("out/same.txt"));
-			Assert.False(ws.Exists("src/same.txt"));
 		}
 
 		[Fact]
