@@ -14,12 +14,11 @@ namespace Tools.Tests
 			using Workspace ws = new Workspace();
 			// The top folder holds only a capitalised match, so neither the file order nor the
 			// first file can hide a fault in the subfolder.
-			// a.txt is saved in a single-byte code page and keeps its bytes.
-			ws.Write("src/a.txt", "");
-			File.WriteAllBytes(ws.PathOf("src/a.txt"), Encoding.Latin1.GetBytes("Hello w\u00f6rld"));
 			ws.Write("src/sub/b.txt", "hello world, HELLO");
 			ws.Write("src/sub/c.txt", "nothing");
 			ws.Write("src/sub/d.log", "hello");
+			// a.txt is saved in a single-byte code page and keeps its bytes.
+			File.WriteAllBytes(ws.PathOf("src/a.txt"), Encoding.Latin1.GetBytes("Hello w\u00f6rld"));
 
 			var (code, output) = ws.Run(Tool, "-srcdir", "src", "-destdir", "out", "-find", "hello", "-replace", "bye", "-fname", "*.txt", "-r");
 

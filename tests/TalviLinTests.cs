@@ -91,8 +91,9 @@ namespace Tools.Tests
 							StreamReader reader = new StreamReader(stream);
 							string path = Path.Combine(root, reader.ReadLine().Split(' ')[1].TrimStart('/'));
 							while (reader.ReadLine().Length > 0) { }
-							byte[] body = File.Exists(path) ? File.ReadAllBytes(path) : new byte[0];
-							string head = (File.Exists(path) ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n";
+							bool found = File.Exists(path);
+							byte[] body = found ? File.ReadAllBytes(path) : new byte[0];
+							string head = (found ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n";
 							stream.Write(Encoding.ASCII.GetBytes(head));
 							stream.Write(body);
 						}
