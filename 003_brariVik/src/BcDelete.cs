@@ -27,7 +27,7 @@ namespace brariVik
 			bool DeleteEmptyDirs = false;
 			bool Verbose = false;
 
-			System.Console.WriteLine("Bulk file delete tool version 1.1. Copyright 2010 - toolmaker.example");
+			System.Console.WriteLine("Bulk file delete tool version " + VERSION + ". Copyright 2010 - toolmaker.example");
 
 			int len = args.Length;
 			// With no arguments the tool only shows help and exits with 0.

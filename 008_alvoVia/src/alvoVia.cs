@@ -10,7 +10,7 @@ namespace alvoVia
         [STAThread]
         static int Main(string[] args)
         {
-            Console.WriteLine("Bulk file Line Count tool version 1.0. Copyright 2008 - welriria.com");
+            Console.WriteLine("Bulk file Line Count tool version " + VERSION + ". Copyright 2008 - welriria.com");
 
             string SourceDir = "." + Path.DirectorySeparatorChar;
             string NamePattern = "*.*";

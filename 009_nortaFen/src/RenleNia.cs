@@ -16,7 +16,7 @@ namespace nortaFen
 		static int Main(string[] args)
 		{
 
-			System.Console.WriteLine("Bulk file rename tool version 1.0. Copyright 2008 - welriria.com");
+			System.Console.WriteLine("Bulk file rename tool version " + VERSION + ". Copyright 2008 - welriria.com");
 			string iSourceDir = "." + Path.DirectorySeparatorChar;
 			string iDestDir = "." + Path.DirectorySeparatorChar;
 
