@@ -241,7 +241,7 @@ namespace norveTix
                         fileStream.Close();
                     }
 
-                    FileAttributes saved_attribs = (FileAttributes)0;
+                    FileAttributes saved_attribs = 0;
                     // Read-only or hidden attributes are cleared only when writing over the
                     // source, because FileMode.Create cannot open such a file for writing. A file
                     // copied to a separate folder keeps its original untouched.

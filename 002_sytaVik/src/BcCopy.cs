@@ -112,7 +112,7 @@ namespace sytaVik
                         {
                             try
                             {
-                                SourceDir = (args[i + 1]).ToString(); //SourceDir cannot be empty
+                                SourceDir = args[i + 1]; //SourceDir cannot be empty
                                 // Trailing separators are appended so that CopyFiles can join
                                 // paths by plain concatenation.
                                 if (!SourceDir.EndsWith("/") && !SourceDir.EndsWith("\\"))
@@ -145,7 +145,7 @@ namespace sytaVik
                         {
                             try
                             {
-                                DestDir = (args[i + 1]).ToString();
+                                DestDir = args[i + 1];
                                 if (!DestDir.EndsWith("/") && !DestDir.EndsWith("\\"))
                                 {
                                     DestDir += Path.DirectorySeparatorChar;

@@ -162,7 +162,7 @@ namespace brariVik
 			if(Verbose) System.Console.WriteLine("Processing Directory " + iSourceDir);
 
 			//Get the list of files under this directory
-			String [] fileList = Directory.GetFiles(iSourceDir, @NamePattern);
+			String [] fileList = Directory.GetFiles(iSourceDir, NamePattern);
 
 			//Delete all the relevant files that we got from the directory
 			foreach (String fileName in fileList)

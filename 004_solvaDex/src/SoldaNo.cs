@@ -253,7 +253,7 @@ namespace solvaDex
 							{
 								// ReadLine removes line endings, so Singleline only changes how
 								// "." matches within a single line.
-								RegexOptions options = (RegexOptions) (RegexOptions.Compiled|RegexOptions.Singleline);
+								RegexOptions options = RegexOptions.Compiled|RegexOptions.Singleline;
 								if (!iCaseMatters)
 								{
 									options |= RegexOptions.IgnoreCase;

@@ -302,15 +302,15 @@ namespace selnoNia
 		private static bool IsInvalidChar(int current)
 		{
 		
-			if (current == (char) 0x9)
+			if (current == 0x9)
 				return false;
-			if (current == (char) 0xa)
+			if (current == 0xa)
 				return false;
-			if (current == (char) 0xd)
+			if (current == 0xd)
 				return false;
-			if (current >= (char) 0x20 && current <= (char) 0xd7ff)
+			if (current >= 0x20 && current <= 0xd7ff)
 				return false;
-			if (current >= (char) 0xe000 && current <= (char) 0xfffd)
+			if (current >= 0xe000 && current <= 0xfffd)
 				return false;
 			if (current >= 0x10000 && current <= 0x10ffff)
 				return false;
