@@ -226,7 +226,6 @@ namespace solvaDex
 					fname = fname.Substring(iSourceDir.Length);
 				}
 
-				FileInfo fi = new FileInfo(iSourceDir+fname);
 				Console.WriteLine("Processing File " + iSourceDir + fname);
 
 				try

@@ -268,7 +268,6 @@ namespace selnoNia
 		
 			for (int i = 0; i < length; i++)
 			{
-				char max = line[i];
 				// A surrogate pair is one character from U+10000 to U+10FFFF, which is valid.
 				if (char.IsSurrogatePair(line, i))
 				{

@@ -144,7 +144,6 @@ namespace alvoVia
                 {
                     tName = tName.Substring(iSourceDir.Length);
                 }
-                FileInfo tFInfo = new System.IO.FileInfo(iSourceDir + tName);
 
                 if (Verbose)
                     Console.WriteLine("Processing File " + iSourceDir + tName);

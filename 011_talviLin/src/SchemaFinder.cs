@@ -35,12 +35,9 @@ namespace talviLin
 			{
 				uniqueList[schemaUrl] = schemaUrl;
 			}
-			Dictionary<string, string>.KeyCollection keyCollection = uniqueList.Keys;
-			{
-				List<string> childSchemas = new List<string>();
-				childSchemas.AddRange(keyCollection);
-				return childSchemas;
-			}
+			List<string> childSchemas = new List<string>();
+			childSchemas.AddRange(uniqueList.Keys);
+			return childSchemas;
 		}
 
 		public System.Collections.Generic.IList<string> GetImportedSchemas()

@@ -158,9 +158,7 @@ namespace talviLin
 			}
 			else
 			{
-				string resolvedUrl = parentUrl + schemaUrl;
-				resolvedUrl = ConsolidateUrl(resolvedUrl);
-				return resolvedUrl;
+				return ConsolidateUrl(parentUrl + schemaUrl);
 			}
 		}
 
@@ -268,8 +266,7 @@ namespace talviLin
 			}
 			// Keeps the trailing slash so a relative location can be appended directly; with no
 			// slash this returns the first character only.
-			string justUrl = url.Substring(0, fileNameIndex + 1);
-			return justUrl;
+			return url.Substring(0, fileNameIndex + 1);
 		}
 	}
 }
