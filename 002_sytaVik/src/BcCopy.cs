@@ -263,7 +263,7 @@ namespace sytaVik
                         }
                     }
                     
-                    //CopyOnlyDiffeshareFiles 
+                    //CopyOnlyDifferentFiles
                     if (DiffOnly)
                     {
                         // This is an existence test only. A destination file with different

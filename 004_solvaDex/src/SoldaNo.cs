@@ -21,7 +21,7 @@ namespace solvaDex
 
 			string quote = "";
 			string fnamePattern="*.*";
-			bool recuseDir = false;
+			bool skipNext = false;
 			bool caseMatters = false;
 			bool hasDestDir = false;
 			bool recursive = false;
@@ -39,9 +39,9 @@ namespace solvaDex
 				{
 					// The value after a parameter that takes an argument is skipped here, so a
 					// value such as "-r" is not read as a flag.
-					if (recuseDir)
+					if (skipNext)
 					{
-						recuseDir = false;
+						skipNext = false;
 						continue;
 					}
 					if (args[i].Equals("-casesens"))
@@ -64,7 +64,7 @@ namespace solvaDex
 						if (i<paramCount-1)
 						{
 							regexStr = args[i+1];
-							recuseDir = true;
+							skipNext = true;
 							Console.WriteLine("Keep lines that match this Regular Expression : " + regexStr);
 						}
 					}
@@ -74,7 +74,7 @@ namespace solvaDex
 						if (i<paramCount-1)
 						{
 							quote = args[i+1];
-							recuseDir = true;
+							skipNext = true;
 							Console.WriteLine("Text to interpret as double quotes \" is " + quote);
 						}
 					}
@@ -84,7 +84,7 @@ namespace solvaDex
 						if (i<paramCount-1)
 						{
 							fnamePattern=args[i+1];
-							recuseDir = true;
+							skipNext = true;
 							Console.WriteLine("File name pattern is " + fnamePattern);
 						}
 					}
@@ -112,7 +112,7 @@ namespace solvaDex
 								Console.WriteLine("Invalid Source Directory. Please provide valid directory of source files. " + ex.Message);
 								return 1;
 							}
-							recuseDir = true;
+							skipNext = true;
 						}
 					}
 					if (args[i].Equals("-destdir"))
@@ -147,7 +147,7 @@ namespace solvaDex
 								Console.WriteLine("Invalid Destination Directory. Please provide valid directory for destination files. Error was: " + ex.Message);
 								return 1;
 							}
-							recuseDir = true;
+							skipNext = true;
 						}
 					}
 

@@ -15,7 +15,7 @@ namespace alvoVia
             string SourceDir = "." + Path.DirectorySeparatorChar;
             string NamePattern = "*.*";
             bool NameParam = false;
-            bool R = false;
+            bool Recursive = false;
             bool CountEmpty = true;
             bool Verbose = false;
             Int32 i, argsLen;
@@ -43,7 +43,7 @@ namespace alvoVia
 
                     if (args[i].Equals("-r"))
                     {
-                        R = true;
+                        Recursive = true;
                         continue;
                     }
 
@@ -111,7 +111,7 @@ namespace alvoVia
                 Count = 0;
                 Lines = 0;
 
-                CountLines(SourceDir, NamePattern, R, CountEmpty, Verbose, ref Count, ref Lines);
+                CountLines(SourceDir, NamePattern, Recursive, CountEmpty, Verbose, ref Count, ref Lines);
 
                 Console.WriteLine(Convert.ToString(Count) + " files contain " + Lines + " number of lines.");
             }
